@@ -8,24 +8,24 @@ namespace Subassembly.Tests
 {
     public class ProxyTests : IDisposable
     {
-        // Name, layout id, and whether an existing proxy is still loaded when the template is gone.
+        // Name and layout id.
         public static IEnumerable<object[]> Subassemblies = new[]
         {
-            new object[] { "DaylightBasin2", "1876b0dc0ba54a8d811a74d98975c183", false },
-            new object[] { "Ditch", "f07e24942dfa460bbaeebcef78c8150d", false },
-            new object[] { "DaylightRockCut", "f6c2f9443e354fa0ae478134b2e9a6cd", false },
-            new object[] { "ShoulderExtendAll", "75ccd897b3784781af5fa957554eec3e", true },
-            new object[] { "DaylightBench", "1e4c364335334ef69a1d0a71f621bbf0", false },
-            new object[] { "ShoulderExtendSubbase", "bb6fd430194c4560888af0e3280c055f", true },
-            new object[] { "MedianRaisedWithCrown", "c53ac4a838344a92a1235d1eca3f1741", false },
-            new object[] { "ChannelParabolicBottom", "992269570f7646eaa34ee34e40a584e7", false },
-            new object[] { "UrbanCurbGutterGeneral", "0abb5fa5764c408ea41558ff0046d5bd", true },
-            new object[] { "DaylightMultipleSurface", "71261fd77e8b46508438a16bc9696277", false },
-            new object[] { "MedianConstantSlopeWithBarrier", "7354dd0dd44b4458a15151b22f72fccd", false },
-            new object[] { "MedianDepressedShoulderExt", "1657068061b7482ab9f75b5588009480", true },
-            new object[] { "DaylightInsideROW", "fe3e3e22a22a4efd8c2a6631941bcad1", false },
-            new object[] { "MedianFlushWithBarrier", "27a69f3b0a894816956980fa91eaf95c", false },
-            new object[] { "DaylightMinOffset", "2eb095d8073445f280207c595db8a0ad", false },
+            new object[] { "DaylightBasin2", "1876b0dc0ba54a8d811a74d98975c183" },
+            new object[] { "Ditch", "f07e24942dfa460bbaeebcef78c8150d" },
+            new object[] { "DaylightRockCut", "f6c2f9443e354fa0ae478134b2e9a6cd" },
+            new object[] { "ShoulderExtendAll", "75ccd897b3784781af5fa957554eec3e" },
+            new object[] { "DaylightBench", "1e4c364335334ef69a1d0a71f621bbf0" },
+            new object[] { "ShoulderExtendSubbase", "bb6fd430194c4560888af0e3280c055f" },
+            new object[] { "MedianRaisedWithCrown", "c53ac4a838344a92a1235d1eca3f1741" },
+            new object[] { "ChannelParabolicBottom", "992269570f7646eaa34ee34e40a584e7" },
+            new object[] { "UrbanCurbGutterGeneral", "0abb5fa5764c408ea41558ff0046d5bd" },
+            new object[] { "DaylightMultipleSurface", "71261fd77e8b46508438a16bc9696277" },
+            new object[] { "MedianConstantSlopeWithBarrier", "7354dd0dd44b4458a15151b22f72fccd" },
+            new object[] { "MedianDepressedShoulderExt", "1657068061b7482ab9f75b5588009480" },
+            new object[] { "DaylightInsideROW", "fe3e3e22a22a4efd8c2a6631941bcad1" },
+            new object[] { "MedianFlushWithBarrier", "27a69f3b0a894816956980fa91eaf95c" },
+            new object[] { "DaylightMinOffset", "2eb095d8073445f280207c595db8a0ad" },
         };
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -69,7 +69,7 @@ namespace Subassembly.Tests
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void FirstUseBuildsProxyAndForwardsTheFourCalls(string name, string id, bool _)
+        public void FirstUseBuildsProxyAndForwardsTheFourCalls(string name, string id)
         {
             var run = Run(name);
 
@@ -81,7 +81,7 @@ namespace Subassembly.Tests
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void ProxyNewerThanTemplateIsReused(string name, string id, bool _)
+        public void ProxyNewerThanTemplateIsReused(string name, string id)
         {
             var first = RunThenEditTemplate(name, id, -1);
 
@@ -90,7 +90,7 @@ namespace Subassembly.Tests
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void TemplateNewerThanProxyRebuildsIt(string name, string id, bool _)
+        public void TemplateNewerThanProxyRebuildsIt(string name, string id)
         {
             RunThenEditTemplate(name, id, 1);
 
@@ -98,29 +98,20 @@ namespace Subassembly.Tests
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void ProxyWithoutTemplate(string name, string id, bool loadsProxy)
+        public void ProxyWithoutTemplateIsLoaded(string name, string id)
         {
             string first = Run(name).Output;
             File.Delete(Template);
 
             var run = Run(name);
 
-            if (loadsProxy)
-            {
-                Assert.Equal(0, run.ExitCode);
-                Assert.Equal(first, run.Output);
-            }
-            else
-            {
-                Assert.NotEqual(0, run.ExitCode);
-                Assert.Equal("", run.Output);
-                Assert.Contains("NullReferenceException", run.Errors);
-            }
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(first, run.Output);
             Assert.True(File.Exists(Proxy(id)));
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void TemplateThatDoesNotCompileLeavesNoProxy(string name, string id, bool _)
+        public void TemplateThatDoesNotCompileLeavesNoProxy(string name, string id)
         {
             File.WriteAllText(Template, "public class %SubassemblyClassName_Proxy% { not code }");
 
@@ -132,7 +123,7 @@ namespace Subassembly.Tests
         }
 
         [Theory, MemberData(nameof(Subassemblies))]
-        public void NeitherProxyNorTemplateFails(string name, string id, bool _)
+        public void NeitherProxyNorTemplateFails(string name, string id)
         {
             File.Delete(Template);
 

@@ -32,10 +32,9 @@ namespace Subassembly {
 			if (!File.Exists(proxyDllPath)) {
 				rebuild = true;
 			} else {
-				// With a proxy present but no template, the method returns before
-				// InitializeMethods runs, so every method field stays null and each public call
-				// throws.
+				// With a proxy present but no template, the existing proxy is loaded as it is.
 				if (!File.Exists(templatePath)) {
+					InitializeMethods(proxyDllPath);
 					return;
 				}
 				DateTime proxyWriteTime = File.GetLastWriteTime(proxyDllPath);

@@ -3,6 +3,7 @@ namespace Subassembly
     using System;
     using System.CodeDom.Compiler;
     using System.IO;
+    using System.Linq;
     using System.Reflection;
     using System.Windows.Forms;
 
@@ -44,8 +45,9 @@ namespace Subassembly
             }
             else
             {
-                // Without a template nothing can be checked or rebuilt, so an existing DLL is left
-                // unloaded and every forwarding call will hit null method fields.
+                // Without a template nothing can be checked or rebuilt, so an existing DLL is
+                // loaded as it is.
+                InitializeMethods(compiledFile);
                 return;
             }
             if (needToCompile)
@@ -105,7 +107,7 @@ namespace Subassembly
                     // Thrown from the static constructor, this surfaces as a
                     // TypeInitializationException and makes the class unusable for the rest of the
                     // process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
@@ -53,8 +54,11 @@ namespace Subassembly
                         needCompile = true;
                 }
                 else
+                {
                     //template not exist could be post-compiled
+                    InitializeMethods(assemblyDLL);
                     return;
+                }
             }
 
             if (needCompile)
@@ -132,7 +136,7 @@ namespace Subassembly
                 if (results.Errors.HasErrors)
                 {
                     //if there are errors, throw exceptions to let user know
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }

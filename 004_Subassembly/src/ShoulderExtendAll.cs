@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.CSharp;
 
@@ -94,7 +95,7 @@ namespace Subassembly
         		if (results.Errors.HasErrors) {
         			// This exception leaves the static constructor, so the type fails to
         			// initialize and every later use of this class throws.
-        			throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+        			throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
         		}
         	}
         }

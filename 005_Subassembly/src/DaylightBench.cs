@@ -49,8 +49,8 @@ namespace Subassembly
             }
             else
             {
-                // With a proxy DLL present but no template, nothing is loaded, so every method
-                // field stays null and each forwarding call throws a NullReferenceException.
+                // With a proxy DLL present but no template, the existing DLL is loaded as it is.
+                InitializeMethods(proxyDllPath);
                 return;
             }
 

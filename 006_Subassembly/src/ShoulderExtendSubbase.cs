@@ -2,6 +2,7 @@ namespace Subassembly
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.CodeDom.Compiler;
     using System.Reflection;
     using System.Windows.Forms;
@@ -142,7 +143,7 @@ namespace Subassembly
                 CompilerResults results = prodiver.CompileAssemblyFromSource(parameters, sourceCodes);
                 if (results.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }

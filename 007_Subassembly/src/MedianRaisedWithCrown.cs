@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using Microsoft.CSharp;
 using System.Reflection;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Subassembly
@@ -53,9 +54,9 @@ namespace Subassembly
             }
             else
             {
-                // A DLL exists but the template does not, so the DLL is left uncompiled and
-                // unloaded; all cached methods stay null and every client call then throws
-                // NullReferenceException.
+                // A DLL exists but the template does not, so the DLL is loaded as it is, without
+                // a rebuild.
+                InitializeMethods(dllFile);
                 return;
             }
 
@@ -117,7 +118,7 @@ namespace Subassembly
                 {
                     // Compile errors surface as an ApplicationException out of the static
                     // constructor, so the class becomes unusable for the rest of the AppDomain.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
             finally

@@ -3,6 +3,7 @@ namespace Subassembly
     using System;
     using System.Reflection;
     using System.IO;
+    using System.Linq;
     using System.Windows.Forms;
     using System.CodeDom.Compiler;
     using Microsoft.CSharp;
@@ -17,8 +18,7 @@ namespace Subassembly
 
         /// <summary>
         /// The proxy DLL is rebuilt only when it is missing or older than the template. If the DLL
-        /// exists but the template does not, the constructor returns before loading, so every
-        /// delegate stays null.
+        /// exists but the template does not, the DLL is loaded as it is.
         /// </summary>
         static ChannelParabolicBottom()
         {
@@ -40,7 +40,7 @@ namespace Subassembly
 
                     if (dllWriteTime < codeModelWriteTime) bShouldGenerateDLL = true;
                 }
-                else return;
+                else { InitializeMethods(outputDLLPath); return; }
             }
 
             if (bShouldGenerateDLL)
@@ -102,7 +102,7 @@ namespace Subassembly
                 if (cr.Errors.HasErrors)
                 {
                     // A compile error propagates out of the static constructor.
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -136,9 +136,8 @@ namespace Subassembly
                 System.CodeDom.Compiler.CompilerResults compileResult = compiler.CompileAssemblyFromSource(compilerParams, sourceCodes);
                 if (compileResult.Errors.HasErrors)
                 {
-                    // The error collection is appended through ToString, which does not list the
-                    // individual compiler messages.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + compileResult.Errors.ToString());
+                    // Each compiler message is appended on its own line.
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compileResult.Errors)));
                 }
             }
         }

@@ -43,9 +43,9 @@ namespace Subassembly
         }
         else
         {
-          // With a library present but no template, the method returns before loading anything, so
-          // every method field and the proxy instance stay null.
-          return; //no proxy code will be used
+          // With a library present but no template, the existing library is loaded as it is.
+          InitializeMethods(proxyDLLFile);
+          return;
         }
       }
       else
@@ -126,7 +126,7 @@ namespace Subassembly
         {
           // Compile errors are rethrown with the error list appended, which aborts the static
           // constructor.
-          throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+          throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(cr.Errors)));
         }
       }
     }

@@ -42,9 +42,9 @@ namespace Subassembly
                 }
                 else
                 {
-                    // With a proxy library present but no template, nothing is compiled or loaded,
-                    // so every static field stays null and the public methods below fail when
-                    // invoked.
+                    // With a proxy library present but no template, nothing is compiled and the
+                    // existing library is loaded as it is.
+                    InitializeMethods(dllFilePath);
                     return;
                 }
             }
@@ -108,7 +108,7 @@ namespace Subassembly
                     {
                         // Compile errors surface as an exception from the static constructor, so
                         // this type becomes unusable for the rest of the process.
-                        throw (new ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString()));
+                        throw (new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compilerResults.Errors))));
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom;
 using System.CodeDom.Compiler;
@@ -146,7 +147,7 @@ namespace Subassembly
                 {
                     // Compiler errors surface here as an exception from the static constructor, so
                     // the type becomes unusable for the rest of the process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, result.Errors.Cast<CompilerError>()));
                 }
             }
         }

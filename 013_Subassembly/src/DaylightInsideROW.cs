@@ -56,7 +56,8 @@ namespace Subassembly
 				else
 				{
 					// without the proxy code template, skip the proxy code generation.
-					// The existing proxy dll file is not loaded in this case.
+					// The existing proxy dll file is loaded as it is.
+					InitializeMethods(proxyDllFile);
 					return;
 				}
 			}
@@ -118,7 +119,7 @@ namespace Subassembly
 				if(result.Errors.HasErrors) {
 					// Any compile error escapes the static constructor, so the runtime then throws
 					// TypeInitializationException on every later use of this class.
-					throw new ApplicationException("Failed to compile assembly from source!"+ result.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!"+ string.Join(Environment.NewLine, result.Errors.Cast<CompilerError>()));
 				}
 			}
 		}
@@ -126,7 +127,7 @@ namespace Subassembly
 		// public member methods
 		public void Draw()
 		{
-			// If InitializeMethods failed or was skipped, the method field is null and this call
+			// If InitializeMethods failed, the method field is null and this call
 			// throws NullReferenceException; the same holds for the other forwarding methods.
 			_DrawMethod.Invoke(_subassemblyProxy, null);
 		}

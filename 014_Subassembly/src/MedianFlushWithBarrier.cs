@@ -53,9 +53,8 @@ static System.Reflection.MethodInfo _GetOutputParametersMethod = null;
                                             else
                                             {
                                                 // When the library exists but the template does not,
-                                                // the constructor returns here without loading it.
-                                                // The cached method fields and the instance then
-                                                // stay null.
+                                                // the constructor loads it as it is and returns.
+                                                InitializeMethods(proxyDll);
                                                 return;
                                             }
 
@@ -131,7 +130,7 @@ _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
                                                 // Only errors abort the build. Warnings are ignored.
                                                 if (results.Errors.HasErrors)
                                                 {
-                                                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                                                    throw new System.ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<CompilerError>(results.Errors)));
                                                 }
                                             }
                                         }

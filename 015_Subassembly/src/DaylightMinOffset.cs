@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
@@ -48,6 +49,7 @@ namespace Subassembly
                 }
                 else
                 {
+                    InitializeMethods(proxyDllPath);
                     return;
                 }
                 
@@ -117,7 +119,7 @@ namespace Subassembly
                 {
                     // Thrown from the static constructor, this surfaces as a
                     // TypeInitializationException on every later use of the type.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }
