@@ -27,18 +27,18 @@ namespace Subassembly
             // The template comes from the host executable's folder, while the generated DLL sits
             // beside this assembly. The two folders may differ.
             string templateDirectory = Path.GetDirectoryName(Application.ExecutablePath);
-            string codeModelDLLPath = Path.Combine(templateDirectory, "ProxyDllTemplate.tpl");
+            string templatePath = Path.Combine(templateDirectory, "ProxyDllTemplate.tpl");
 
             bool bShouldGenerateDLL = false;
             if (!File.Exists(outputDLLPath)) bShouldGenerateDLL = true;
             else
             {
-                if (File.Exists(codeModelDLLPath))
+                if (File.Exists(templatePath))
                 {
                     DateTime dllWriteTime = File.GetLastWriteTime(outputDLLPath);
-                    DateTime codeModelWriteTime = File.GetLastWriteTime(codeModelDLLPath);
+                    DateTime templateWriteTime = File.GetLastWriteTime(templatePath);
 
-                    if (dllWriteTime < codeModelWriteTime) bShouldGenerateDLL = true;
+                    if (dllWriteTime < templateWriteTime) bShouldGenerateDLL = true;
                 }
                 else { InitializeMethods(outputDLLPath); return; }
             }
@@ -48,7 +48,7 @@ namespace Subassembly
                 // If the DLL is missing and the template is missing too, this read throws inside
                 // the static constructor. The type then becomes unusable for the rest of the
                 // process.
-                string sourceCodes = File.ReadAllText(codeModelDLLPath);
+                string sourceCodes = File.ReadAllText(templatePath);
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%","ChannelParabolicBottom");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%","992269570f7646eaa34ee34e40a584e7");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%","10.0.1111.0");

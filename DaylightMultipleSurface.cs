@@ -23,8 +23,8 @@ namespace Subassembly
       string executablePath = System.Windows.Forms.Application.ExecutablePath;
       // The template is looked up next to the host executable, while the library sits next to this
       // assembly, and these can be different folders.
-      string pluginPath = System.IO.Path.GetDirectoryName(executablePath);
-      string templateFile = System.IO.Path.Combine(pluginPath, "ProxyDllTemplate.tpl");
+      string executableDir = System.IO.Path.GetDirectoryName(executablePath);
+      string templateFile = System.IO.Path.Combine(executableDir, "ProxyDllTemplate.tpl");
 
       bool needsCompile = false;
 
@@ -33,10 +33,10 @@ namespace Subassembly
         if (System.IO.File.Exists(templateFile))
         {
           DateTime proxyDLLTimestamp = System.IO.File.GetLastWriteTime(proxyDLLFile);
-          DateTime templeteTimestamp = System.IO.File.GetLastWriteTime(templateFile);
+          DateTime templateTimestamp = System.IO.File.GetLastWriteTime(templateFile);
           // Rebuilds only when the template is strictly newer than the library, so equal
           // timestamps keep the existing library.
-          if (proxyDLLTimestamp < templeteTimestamp)
+          if (proxyDLLTimestamp < templateTimestamp)
           {
             needsCompile = true;
           }

@@ -24,8 +24,8 @@ namespace Subassembly
             // Check whether the C# file already has been compiled.
             string currentPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string compiledFile = Path.Combine(currentPath, "f07e24942dfa460bbaeebcef78c8150d_Proxy.dll");
-            string templateFilePath = Path.GetDirectoryName(Application.ExecutablePath);
-            string templateFile = Path.Combine(templateFilePath, "ProxyDllTemplate.tpl");
+            string templateFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFile = Path.Combine(templateFolder, "ProxyDllTemplate.tpl");
             bool needToCompile = false;
             if (!File.Exists(compiledFile))
             {
@@ -34,13 +34,13 @@ namespace Subassembly
             else if (File.Exists(templateFile))
             {
                 // Check whether the compiled file is outdated
-                DateTime dtSC;
+                DateTime dtCompiled;
                 DateTime dtTemplate;
-                dtSC = File.GetLastWriteTime(compiledFile);
+                dtCompiled = File.GetLastWriteTime(compiledFile);
                 dtTemplate = File.GetLastWriteTime(templateFile);
                 // Rebuild when the template was written after the DLL, so template edits take
                 // effect on next load.
-                if (dtSC < dtTemplate)
+                if (dtCompiled < dtTemplate)
                     needToCompile = true;
             }
             else
@@ -61,7 +61,7 @@ namespace Subassembly
                 string windowsFormsDLLName = "System.Windows.Forms.dll";
                 string csharpDLLName = "Microsoft.CSharp.dll";
                 string systemDLLName = "System.dll";
-                string[] referencedAsemblies = new string[]
+                string[] referencedAssemblies = new string[]
                 {
                     windowsFormsDLLName, csharpDLLName, systemDLLName
                 };
@@ -69,7 +69,7 @@ namespace Subassembly
                 // one behind to be loaded later.
                 if (File.Exists(compiledFile))
                     File.Delete(compiledFile);
-                CompileCodes(source, referencedAsemblies, compiledFile);
+                CompileCodes(source, referencedAssemblies, compiledFile);
             }
             InitializeMethods(compiledFile);
         }

@@ -21,10 +21,10 @@ namespace Subassembly
         {
             // The proxy library sits beside this assembly, while the template is looked up beside
             // the host executable, so the two may be in different folders.
-            string assemblyFilePath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string dllFilePath = System.IO.Path.Combine(assemblyFilePath, "7354dd0dd44b4458a15151b22f72fccd_Proxy.dll");
-            string formPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
-            string templateFilePath = System.IO.Path.Combine(formPath, "ProxyDllTemplate.tpl");
+            string assemblyFolderPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string dllFilePath = System.IO.Path.Combine(assemblyFolderPath, "7354dd0dd44b4458a15151b22f72fccd_Proxy.dll");
+            string executableFolderPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFilePath = System.IO.Path.Combine(executableFolderPath, "ProxyDllTemplate.tpl");
             bool recompile = false;
             if (!System.IO.File.Exists(dllFilePath))
             {
@@ -34,11 +34,11 @@ namespace Subassembly
             {
                 if (System.IO.File.Exists(templateFilePath))
                 {
-                    DateTime dll =  System.IO.File.GetLastWriteTime(dllFilePath);
-                    DateTime template = System.IO.File.GetLastWriteTime(templateFilePath);
+                    DateTime dllTime = System.IO.File.GetLastWriteTime(dllFilePath);
+                    DateTime templateTime = System.IO.File.GetLastWriteTime(templateFilePath);
                     // Rebuild only when the template was written after the library; equal
                     // timestamps keep the existing library.
-                    if (dll < template) recompile = true;
+                    if (dllTime < templateTime) recompile = true;
                 }
                 else
                 {

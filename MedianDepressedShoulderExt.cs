@@ -30,20 +30,20 @@ namespace Subassembly
             _GetOutputParametersMethod = null;
 
             //Get the proxy DLL name and path and proxy template path
-            string scriptFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The proxy sits next to this assembly, while the template is looked up beside the
             // host executable, so the two folders can differ.
-            string proxyDll = Path.Combine(scriptFolder, "1657068061b7482ab9f75b5588009480" + "_Proxy.dll");
-            string assemblyFolder = Path.GetDirectoryName(Application.ExecutablePath);
-            string proxyTemplateFile = Path.Combine(assemblyFolder, "ProxyDllTemplate.tpl");
+            string proxyDll = Path.Combine(assemblyFolder, "1657068061b7482ab9f75b5588009480" + "_Proxy.dll");
+            string applicationFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            string proxyTemplateFile = Path.Combine(applicationFolder, "ProxyDllTemplate.tpl");
 
-            bool devForcedRebuild = false;
+            bool rebuild = false;
 
             // A missing proxy always forces a build, so the template must exist here or the read
             // below throws and type initialization fails.
             if (!File.Exists(proxyDll))
             {
-                devForcedRebuild = true;
+                rebuild = true;
             }
             else
             {
@@ -56,7 +56,7 @@ namespace Subassembly
                     // keep the current proxy.
                     if (dllTime < templateTime)
                     {
-                        devForcedRebuild = true;
+                        rebuild = true;
                     }
                 }
                 else
@@ -70,7 +70,7 @@ namespace Subassembly
             }
 
             //1 Generate the proxy codes
-            if (devForcedRebuild)
+            if (rebuild)
             {
                 //2 Compile codes to get the proxy dll file.
                 string source = File.ReadAllText(proxyTemplateFile);

@@ -17,8 +17,8 @@ namespace Subassembly
             string codeAssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dllFile = Path.Combine(codeAssemblyPath, "bb6fd430194c4560888af0e3280c055f_Proxy.dll");
 
-            string uiAssemblyFilePath = Path.GetDirectoryName(Application.ExecutablePath);
-            string compileTemplateFile = Path.Combine(uiAssemblyFilePath, "ProxyDllTemplate.tpl");
+            string uiAssemblyFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            string compileTemplateFile = Path.Combine(uiAssemblyFolder, "ProxyDllTemplate.tpl");
 
             bool recompile = false;
 
@@ -138,9 +138,9 @@ namespace Subassembly
             CompilerParameters parameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             parameters.GenerateExecutable = false;
 
-            using (Microsoft.CSharp.CSharpCodeProvider prodiver = new Microsoft.CSharp.CSharpCodeProvider())
+            using (Microsoft.CSharp.CSharpCodeProvider provider = new Microsoft.CSharp.CSharpCodeProvider())
             {
-                CompilerResults results = prodiver.CompileAssemblyFromSource(parameters, sourceCodes);
+                CompilerResults results = provider.CompileAssemblyFromSource(parameters, sourceCodes);
                 if (results.Errors.HasErrors)
                 {
                     throw new ApplicationException("Failed to compile assembly from source!" + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));

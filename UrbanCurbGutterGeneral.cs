@@ -36,8 +36,8 @@ namespace Subassembly
             string proxyDllFilePath = Path.Combine(strDllPath, "0abb5fa5764c408ea41558ff0046d5bd_Proxy.dll");
 
             //Get the path of the Proxy dll template file, which is named as "ProxyDllTemplate.tpl".
-            string strDrawingFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-            string proxyTemplateFile = Path.Combine(strDrawingFolder, "ProxyDllTemplate.tpl");
+            string strExecutableFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string proxyTemplateFile = Path.Combine(strExecutableFolder, "ProxyDllTemplate.tpl");
 
             //Check if the Proxy dll exists or not. If not, generate the Proxy dll
             bool bRecompileProxy = false;
