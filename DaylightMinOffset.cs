@@ -64,10 +64,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "2eb095d8073445f280207c595db8a0ad");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.0.1111.0");
 
-                string dllFile1 = "System.Windows.Forms.dll";
-                string dllFile2 = "Microsoft.CSharp.dll";
-                string dllFile3 = "System.dll";
-                string[] assembliesReferenced = new string[] { dllFile1, dllFile2, dllFile3 };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // Deleting first means a failed compile leaves no library behind, so the next
                 // start sees it missing and compiles again.

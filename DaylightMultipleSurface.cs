@@ -64,21 +64,15 @@ namespace Subassembly
         sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "71261fd77e8b46508438a16bc9696277");
         sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.0.1111.0");
         
-        //file path to save proxy DLL
-        string outputDLLPath = proxyDLLFile;
-        
         //get ref list
-        string subassemblyCodeBase = "System.Windows.Forms.dll";
-        string microsoftCSharpPath = "Microsoft.CSharp.dll";
-        string systemPath = "System.dll";
-        string[] refAssemblies = new string[] { subassemblyCodeBase, microsoftCSharpPath, systemPath };
+        string[] refAssemblies = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
         
         // The old library is removed before compiling so the compiler writes a fresh file at the
         // same path.
         if (System.IO.File.Exists(proxyDLLFile)) System.IO.File.Delete(proxyDLLFile);
         
         //compile proxy DLL
-        CompileCodes(sourceCodes, refAssemblies, outputDLLPath);
+        CompileCodes(sourceCodes, refAssemblies, proxyDLLFile);
       }
 
       InitializeMethods(proxyDLLFile);

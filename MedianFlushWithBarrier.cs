@@ -74,10 +74,7 @@ static System.Reflection.MethodInfo _GetOutputParametersMethod = null;
                                                 
                                                 generatedCode = generatedCode.Replace("%Version_Proxy%", "10.0.1111.0");
                                                 
-                                                string assemblyPath0 = "System.Windows.Forms.dll";
-string assemblyPath1 = "Microsoft.CSharp.dll";
-string assemblyPath2 = "System.dll";
-                                                string[] referenceAssemblies = new string[]{assemblyPath0,assemblyPath1,assemblyPath2};
+                                                string[] referenceAssemblies = new string[]{"System.Windows.Forms.dll","Microsoft.CSharp.dll","System.dll"};
 
                                                 //Another loader may already have removed the old proxy, so check before deleting.
                                                 if (File.Exists(proxyDll))

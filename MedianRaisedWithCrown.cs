@@ -70,11 +70,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "c53ac4a838344a92a1235d1eca3f1741");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.0.1111.0");
 
-                string reference1 = "System.Windows.Forms.dll";
-                string reference2 = "Microsoft.CSharp.dll";
-                string reference3 = "System.dll";
-
-                string[] assembliesReferenced = new string[] { reference1, reference2, reference3 };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // Deletes the old DLL before compiling so the compiler can write a new file at the
                 // same path.
