@@ -69,10 +69,10 @@ namespace Subassembly
                 }
             }
 
-            //1 Generate the proxy codes
+            // Generate the proxy codes
             if (rebuild)
             {
-                //2 Compile codes to get the proxy dll file.
+                // Compile codes to get the proxy dll file.
                 string source = File.ReadAllText(proxyTemplateFile);
 
                 //%SubassemblyClassName_Proxy%, %XamlFileName_Proxy%, %Version_Proxy%
